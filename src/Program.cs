@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -105,7 +106,7 @@ namespace bulkExecutor
                     // run the call
                     Console.Out.WriteLine("Calling " + callExe + " for params " + callArgs);
 
-                    var process = new Process()
+                    using var process = new Process()
                     {
                         StartInfo = new ProcessStartInfo()
                         {
@@ -119,7 +120,9 @@ namespace bulkExecutor
                     };
                     process.Start();
 
-                    // Standard error is echoed only after standard output reaches its end.
+                    // Standard error is read alongside standard output, so a run that fills it
+                    // cannot block, and is echoed only after standard output reaches its end.
+                    var standardError = process.StandardError.ReadToEndAsync();
                     while (!process.StandardOutput.EndOfStream)
                     {
                         var line = process.StandardOutput.ReadLine();
@@ -164,9 +167,10 @@ namespace bulkExecutor
                         }
                     }
 
-                    while (!process.StandardError.EndOfStream)
+                    var errorLines = new StringReader(standardError.Result);
+                    while (errorLines.Peek() != -1)
                     {
-                        Console.WriteLine(process.StandardError.ReadLine());
+                        Console.WriteLine(errorLines.ReadLine());
                     }
                 });
 
@@ -214,10 +218,10 @@ namespace bulkExecutor
                         avgv = Math.Round(statsPerCall[call][avgp + label], 3);
                     }
                     // make things nice so that they appear in column order per call
-                    csvLine.Append("," + cnt);
-                    csvLine.Append("," + minv);
-                    csvLine.Append("," + maxv);
-                    csvLine.Append("," + avgv);
+                    csvLine.Append("," + cnt.ToString(CultureInfo.InvariantCulture));
+                    csvLine.Append("," + minv.ToString(CultureInfo.InvariantCulture));
+                    csvLine.Append("," + maxv.ToString(CultureInfo.InvariantCulture));
+                    csvLine.Append("," + avgv.ToString(CultureInfo.InvariantCulture));
 
                     // print to console in a nice way
                     Console.WriteLine(avgp + label + "\t" + avgv);

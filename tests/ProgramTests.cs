@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace bulkExecutor.Tests
@@ -43,17 +45,36 @@ namespace bulkExecutor.Tests
         {
             var first = "sh -c \"echo n {RandomSeed}; echo n 1{RandomSeed}; echo t {RandomSeed}\"";
             var second = "sh -c \"echo n {RandomSeed}{RandomSeed}; echo t 3\"";
-            var calls = Write("calls.txt", first, second);
-            var output = Run(calls, Write("seeds.txt", "1", "2", "4"), Write("stats.txt", "n=^n (\\d+)", "t=^t (\\d+)"), "0");
+            // Writes more to standard error than its pipe holds before standard output ends.
+            var third = "sh -c \"head -c 200000 /dev/zero >&2; echo t {RandomSeed}\"";
+            var calls = Write("calls.txt", first, second, third);
+            var seeds = Write("seeds.txt", "1", "2", "4");
+            var stats = Write("stats.txt", "n=^n (\\d+)", "t=^t (\\d+)");
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            var run = Task.Run(() => Run(calls, seeds, stats, "0"));
+            try
+            {
+                Assert.True(run.Wait(TimeSpan.FromMinutes(1)), "The run hung.");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            var output = run.Result;
 
+            // The CSV keeps a decimal point under a culture with a decimal comma; the console
+            // keeps the culture's own.
             var csv = File.ReadAllLines(calls + ".csv");
-            Assert.Equal(3, csv.Length);
+            Assert.Equal(4, csv.Length);
             Assert.Equal("Call,Time,Numn,Minn,Maxn,Avgn,Numt,Mint,Maxt,Avgt", csv[0]);
             Assert.StartsWith(first + ",", csv[1]);
             Assert.Equal(new[] { "6", "1", "14", "7.333", "3", "1", "4", "2.333" }, Figures(csv[1]));
             Assert.StartsWith(second + ",", csv[2]);
             Assert.Equal(new[] { "3", "11", "44", "25.667", "3", "3", "3", "3" }, Figures(csv[2]));
-            Assert.Contains("Avgn\t7.333", output);
+            Assert.StartsWith(third + ",", csv[3]);
+            Assert.Equal(new[] { "0", "0", "0", "0", "3", "1", "4", "2.333" }, Figures(csv[3]));
+            Assert.Contains("Avgn\t7,333", output);
             Assert.Contains("Avgt\t3", output);
         }
 
