@@ -61,12 +61,12 @@ namespace bulkExecutor
             // and loop to generate csv header from configuration
             var csvHeader = new StringBuilder();
             csvHeader.Append("Call,Time");
-            foreach (var staitistic in statistics)
+            foreach (var statistic in statistics)
             {
                 // Each configuration line is label=regex, split at '=', so the regex ends at its
                 // first '='. A line without '=' throws, and a repeated label makes the Add below
                 // throw.
-                var lineTokens = staitistic.Split('=');
+                var lineTokens = statistic.Split('=');
                 var label = lineTokens[0];
                 var regexValue = lineTokens[1];
 
